@@ -13,7 +13,6 @@ namespace CheckDebugger.Tests
     /// </summary>
     public class ProgramTests : IDisposable
     {
-        private const string Guid = "87BC18D{0}-C8B3-11D5-AE96-00B0D0E93CC1";
         private const string ComObjectKey = @"CLSID\{87BC18DB-C8B3-11D5-AE96-00B0D0E93CC1}\InprocServer32";
 
         private readonly string registry = Directory.CreateTempSubdirectory("checkdebugger").FullName;
@@ -37,7 +36,7 @@ namespace CheckDebugger.Tests
         public void Check32ReadsWow6432Node()
         {
             string missingFile = Path.Combine(registry, "missing.dll");
-            AddKey(@"WOW6432Node\Interface\{" + string.Format(Guid, "B") + "}", "IHostDebugDebuggerInstance");
+            AddKey(@"WOW6432Node\" + InterfaceKey('B'), "IHostDebugDebuggerInstance");
             AddKey(@"WOW6432Node\" + ComObjectKey, missingFile);
 
             var (x32, x64) = Split(Run("\rx"));
@@ -52,20 +51,25 @@ namespace CheckDebugger.Tests
         {
             string comFile = Path.Combine(registry, "debugger.dll");
             File.WriteAllText(comFile, "");
-            AddKey(@"Interface\{" + string.Format(Guid, "B") + "}", "IHostDebugDebuggerInstance");
-            AddKey(@"Interface\{" + string.Format(Guid, "C") + "}", "Wrong");
-            AddKey(@"Interface\{" + string.Format(Guid, "D") + "}", null);
+            AddKey(InterfaceKey('B'), "IHostDebugDebuggerInstance");
+            AddKey(InterfaceKey('C'), "Wrong");
+            AddKey(InterfaceKey('D'), null);
             AddKey(ComObjectKey, comFile);
 
             var (x32, x64) = Split(Run("\rx"));
 
             Assert.Contains("Value 'IHostDebugDebuggerInstance' CHECKED", x64);
             Assert.Contains("Expected value IHostDebugServerInstance but found 'Wrong'", x64);
-            Assert.Contains(@"Registry value 'HKEY_CLASSES_ROOT\Interface\{" + string.Format(Guid, "D") + @"}\IHostDebugEvent' not found.", x64);
-            Assert.Contains(@"Registry key 'HKEY_CLASSES_ROOT\Interface\{" + string.Format(Guid, "E") + "}' not found.", x64);
+            Assert.Contains(@"Registry value 'HKEY_CLASSES_ROOT\" + InterfaceKey('D') + @"\IHostDebugEvent' not found.", x64);
+            Assert.Contains(@"Registry key 'HKEY_CLASSES_ROOT\" + InterfaceKey('E') + "' not found.", x64);
             Assert.Contains("COM object is registered", x64);
             Assert.Contains("File path : '" + comFile + "'.", x64);
             Assert.DoesNotContain("CHECKED", x32);
+        }
+
+        private static string InterfaceKey(char digit)
+        {
+            return @"Interface\{87BC18D" + digit + "-C8B3-11D5-AE96-00B0D0E93CC1}";
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -104,15 +103,11 @@ namespace CheckDebugger.Tests
             string exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
                 "../../../../src/bin", configuration, "net48/CheckDebugger.exe"));
 
-            var start = new ProcessStartInfo("script")
+            var start = new ProcessStartInfo("script", new[] { "-qfec", "mono \"" + exe + "\"", "/dev/null" })
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             };
-            foreach (string argument in new[] { "-qfec", "mono \"" + exe + "\"", "/dev/null" })
-            {
-                start.ArgumentList.Add(argument);
-            }
             start.Environment["MONO_REGISTRY_PATH"] = registry;
             start.Environment["TERM"] = "xterm";
 

@@ -107,13 +107,13 @@ namespace CheckDebugger
 			Console.WriteLine($"Checking x32 register...");
 			Console.WriteLine();
 
-			foreach (var comObject in registerKeys)
+			foreach (var record in registerKeys)
 			{
 				// The try sits inside the loop so that one unreadable key is reported and the
 				// remaining entries are still checked.
 				try
 				{
-					using (RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(@"WOW6432Node\" + comObject.Key))
+					using (RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(@"WOW6432Node\" + record.Key))
 					{
 						if (regKey != null)
 						{
@@ -122,7 +122,7 @@ namespace CheckDebugger
 							object regValue = regKey.GetValue(String.Empty);
 							// Compares exactly and with case, so a GUID stored with different
 							// letter case counts as a mismatch.
-							if (regValue != null && regValue.ToString() == comObject.Value)
+							if (regValue != null && regValue.ToString() == record.Value)
 							{
 								Console.Write("Value '" + regValue.ToString() + "'");
 								Console.ForegroundColor = ConsoleColor.Green;
@@ -132,7 +132,7 @@ namespace CheckDebugger
 							else if (regValue != null)
 							{
 								Console.ForegroundColor = ConsoleColor.Red;
-								Console.WriteLine(string.Format("Expected value {0} but found '{1}'", comObject.Value, regValue));
+								Console.WriteLine(string.Format("Expected value {0} but found '{1}'", record.Value, regValue));
 								Console.ForegroundColor = ConsoleColor.White;
 							}
 							else
@@ -141,14 +141,14 @@ namespace CheckDebugger
 								// The message prints the expected value as if it were a path
 								// segment, though the missing item is the default value of the
 								// key.
-								Console.WriteLine("Registry value '{0}\\{1}\\{2}' not found.", RegistryHive, comObject.Key, comObject.Value);
+								Console.WriteLine("Registry value '{0}\\{1}\\{2}' not found.", RegistryHive, record.Key, record.Value);
 								Console.ForegroundColor = ConsoleColor.White;
 							}
 						}
 						else
 						{
 							Console.ForegroundColor = ConsoleColor.Red;
-							Console.WriteLine("Registry key '{0}\\{1}' not found.", RegistryHive, comObject.Key);
+							Console.WriteLine("Registry key '{0}\\{1}' not found.", RegistryHive, record.Key);
 							Console.ForegroundColor = ConsoleColor.White;
 						}
 					}
@@ -188,16 +188,16 @@ namespace CheckDebugger
 			Console.WriteLine($"Checking x64 register...");
 			Console.WriteLine();
 
-			foreach (var comObject in registerKeys)
+			foreach (var record in registerKeys)
 			{
 				try
 				{
-					using (RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(comObject.Key))
+					using (RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(record.Key))
 					{
 						if (regKey != null)
 						{
 							object regValue = regKey.GetValue(String.Empty);
-							if (regValue != null && regValue.ToString() == comObject.Value)
+							if (regValue != null && regValue.ToString() == record.Value)
 							{
 								Console.Write("Value '" + regValue.ToString() + "'");
 								Console.ForegroundColor = ConsoleColor.Green;
@@ -207,20 +207,20 @@ namespace CheckDebugger
 							else if (regValue != null)
 							{
                                 Console.ForegroundColor = ConsoleColor.Red;
-                                Console.WriteLine(string.Format("Expected value {0} but found '{1}'", comObject.Value, regValue));
+                                Console.WriteLine(string.Format("Expected value {0} but found '{1}'", record.Value, regValue));
                                 Console.ForegroundColor = ConsoleColor.White;
                             }
 							else
 							{
 								Console.ForegroundColor = ConsoleColor.Red;
-								Console.WriteLine("Registry value '{0}\\{1}\\{2}' not found.", RegistryHive, comObject.Key, comObject.Value);
+								Console.WriteLine("Registry value '{0}\\{1}\\{2}' not found.", RegistryHive, record.Key, record.Value);
 								Console.ForegroundColor = ConsoleColor.White;
 							}
 						}
 						else
 						{
 							Console.ForegroundColor = ConsoleColor.Red;
-							Console.WriteLine("Registry key '{0}\\{1}' not found.", RegistryHive, comObject.Key);
+							Console.WriteLine("Registry key '{0}\\{1}' not found.", RegistryHive, record.Key);
 							Console.ForegroundColor = ConsoleColor.White;
 						}
 					}

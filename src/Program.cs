@@ -104,7 +104,7 @@ namespace CheckDebugger
 		static void Check32(Dictionary<string, string> registerKeys, string comObjectKey)
 		{
 			Console.WriteLine("Checking SQL Server and Management Studio debugger registration:");
-			Console.WriteLine($"Checking x32 register...");
+			Console.WriteLine("Checking x32 register...");
 			Console.WriteLine();
 
 			foreach (var record in registerKeys)
@@ -124,7 +124,7 @@ namespace CheckDebugger
 							// letter case counts as a mismatch.
 							if (regValue != null && regValue.ToString() == record.Value)
 							{
-								Console.Write("Value '" + regValue.ToString() + "'");
+								Console.Write("Value '" + regValue + "'");
 								Console.ForegroundColor = ConsoleColor.Green;
 								Console.WriteLine(" CHECKED");
 								Console.ForegroundColor = ConsoleColor.White;
@@ -132,7 +132,7 @@ namespace CheckDebugger
 							else if (regValue != null)
 							{
 								Console.ForegroundColor = ConsoleColor.Red;
-								Console.WriteLine(string.Format("Expected value {0} but found '{1}'", record.Value, regValue));
+								Console.WriteLine("Expected value {0} but found '{1}'", record.Value, regValue);
 								Console.ForegroundColor = ConsoleColor.White;
 							}
 							else
@@ -185,7 +185,7 @@ namespace CheckDebugger
 		static void Check64(Dictionary<string, string> registerKeys, string comObjectKey)
 		{
 			Console.WriteLine("Checking Visual Studio SQL debugger registration:");
-			Console.WriteLine($"Checking x64 register...");
+			Console.WriteLine("Checking x64 register...");
 			Console.WriteLine();
 
 			foreach (var record in registerKeys)
@@ -199,7 +199,7 @@ namespace CheckDebugger
 							object regValue = regKey.GetValue(String.Empty);
 							if (regValue != null && regValue.ToString() == record.Value)
 							{
-								Console.Write("Value '" + regValue.ToString() + "'");
+								Console.Write("Value '" + regValue + "'");
 								Console.ForegroundColor = ConsoleColor.Green;
 								Console.WriteLine(" CHECKED");
 								Console.ForegroundColor = ConsoleColor.White;
@@ -207,7 +207,7 @@ namespace CheckDebugger
 							else if (regValue != null)
 							{
                                 Console.ForegroundColor = ConsoleColor.Red;
-                                Console.WriteLine(string.Format("Expected value {0} but found '{1}'", record.Value, regValue));
+                                Console.WriteLine("Expected value {0} but found '{1}'", record.Value, regValue);
                                 Console.ForegroundColor = ConsoleColor.White;
                             }
 							else
